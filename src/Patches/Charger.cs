@@ -90,12 +90,14 @@ namespace DSPEasyBuildings.Patches
             if (lab.entityId <= 0) return false;
             var gd = GameMain.data;
             if (gd?.factories == null) return false;
-            // Entity IDs are only unique within one factory, so the first factory whose pool slot
-            // holds that exact ID decides the result.
+            // Entity IDs are only unique within one factory, so the factory that decides is the one
+            // whose lab pool entry is this lab (the same matrix array).
             for (var i = 0; i < gd.factoryCount; i++)
             {
                 var f = gd.factories[i];
-                if (f?.entityPool == null || lab.entityId >= f.entityPool.Length) continue;
+                var labs = f?.factorySystem?.labPool;
+                if (labs == null || lab.id <= 0 || lab.id >= labs.Length || labs[lab.id].matrixServed != lab.matrixServed) continue;
+                if (f.entityPool == null || lab.entityId >= f.entityPool.Length) continue;
                 ref var e = ref f.entityPool[lab.entityId];
                 if (e.id != lab.entityId) continue;
                 return e.protoId == ProtoInjector.SuperLab;

@@ -99,7 +99,13 @@ public class PlanetFactory
     {
         if (id <= 0 || id >= entityCursor || entityPool[id].id != id) return;
         ref var e = ref entityPool[id];
-        if (e.stationId > 0) transport.stationPool[e.stationId] = null;
+        if (e.stationId > 0)
+        {
+            // A demolished station's goods go to the player's package.
+            foreach (var store in transport.stationPool[e.stationId].storage)
+                if (store.itemId > 0 && store.count > 0) GameMain.mainPlayer?.package.AddItemStacked(store.itemId, store.count, store.inc, out _);
+            transport.stationPool[e.stationId] = null;
+        }
         if (e.powerConId > 0) powerSystem.consumerPool[e.powerConId] = default;
         if (e.powerNodeId > 0) powerSystem.nodePool[e.powerNodeId] = default;
         if (e.powerGenId > 0) powerSystem.genPool[e.powerGenId] = default;
