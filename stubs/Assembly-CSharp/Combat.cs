@@ -96,7 +96,7 @@ public struct SkillTarget
     public int id, astroId;
 }
 
-public enum ETargetType { None = 0, Vegetable = 1, Vein = 2, Enemy = 4 }
+public enum ETargetType { None = 0, Enemy = 4 }
 
 public class SkillSystem
 {

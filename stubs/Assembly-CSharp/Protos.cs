@@ -3,7 +3,7 @@
 using System;
 using System.Collections.Generic;
 
-public enum ERecipeType { None = 0, Smelt = 1, Chemical = 2, Refine = 3, Assemble = 4, Particle = 5, Exchange = 6, PhotonStore = 7, Fractionate = 8, Research = 15 }
+public enum ERecipeType { None = 0, Smelt = 1, Refine = 3, Assemble = 4, Research = 15 }
 
 public class Proto
 {
@@ -30,7 +30,7 @@ public class ProtoSet<T> where T : Proto
 
 public class PrefabDesc
 {
-    public bool isStation, isStellarStation;
+    public bool isStation;
     public int stationMaxItemKinds, stationMaxDroneCount;
     public long stationMaxEnergyAcc;
     public bool isPowerNode, isPowerCharger;

@@ -13,11 +13,11 @@ public struct StationStore
     public ELogisticStorage localLogic, remoteLogic;
 }
 
-public struct StationPriorityLock { public byte priorityIndex; }
+public struct StationPriorityLock { }
 
-public struct DroneData { public int endId; }
+public struct DroneData { }
 
-public struct LocalLogisticOrder { public int otherStationId, thisIndex, otherIndex; }
+public struct LocalLogisticOrder { }
 
 public class StationComponent
 {
@@ -94,7 +94,7 @@ public class PlanetTransport
         Pools.Fit(ref stationPool, id);
         var st = new StationComponent
         {
-            id = id, entityId = _entityId, isStellar = _desc.isStellarStation,
+            id = id, entityId = _entityId,
             storage = new StationStore[_desc.stationMaxItemKinds], needs = new int[6],
             priorityLocks = new StationPriorityLock[_desc.stationMaxItemKinds],
             workDroneDatas = new DroneData[_desc.stationMaxDroneCount],

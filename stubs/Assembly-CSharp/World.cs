@@ -19,14 +19,14 @@ public struct AstroData
 
 public class StarData
 {
-    public int index, id, astroId, planetCount;
+    public int index, astroId, planetCount;
     public VectorLF3 uPosition;
     public PlanetData[] planets;
 }
 
 public class PlanetData
 {
-    public int id, index, astroId, waterItemId;
+    public int id, astroId, waterItemId;
     public string name;
     public StarData star;
     public PlanetData orbitAroundPlanet;
@@ -195,9 +195,9 @@ public static class GameMain
     public static void Start()
     {
         gameTick = 0;
-        var star = new StarData { index = 0, id = 1, astroId = 100, planetCount = 2 };
-        var giant = new PlanetData { id = 101, index = 0, astroId = 101, name = "Gas giant", star = star, gasItems = new[] { 1120, 1121 }, uPosition = new VectorLF3(40000d, 0d, 0d) };
-        var rocky = new PlanetData { id = 102, index = 1, astroId = 102, name = "Rocky planet", star = star, orbitAroundPlanet = giant, waterItemId = 1000, uPosition = new VectorLF3(40000d, 0d, 3000d) };
+        var star = new StarData { index = 0, astroId = 100, planetCount = 2 };
+        var giant = new PlanetData { id = 101, astroId = 101, name = "Gas giant", star = star, gasItems = new[] { 1120, 1121 }, uPosition = new VectorLF3(40000d, 0d, 0d) };
+        var rocky = new PlanetData { id = 102, astroId = 102, name = "Rocky planet", star = star, orbitAroundPlanet = giant, waterItemId = 1000, uPosition = new VectorLF3(40000d, 0d, 3000d) };
         star.planets = new[] { giant, rocky };
         var galaxy = new GalaxyData { stars = new[] { star } };
         galaxy.astrosData[100] = new AstroData { uRot = Quaternion.identity };
