@@ -9,12 +9,10 @@ public static class UIRecipePicker
 {
     public static bool isOpened { get; private set; }
     public static ERecipeType filter;
-    public static Vector2 position;
     private static Action<RecipeProto> onReturn;
 
     public static void Popup(Vector2 pos, Action<RecipeProto> _onReturn, ERecipeType filter)
     {
-        position = pos;
         onReturn = _onReturn;
         UIRecipePicker.filter = filter;
         isOpened = true;
