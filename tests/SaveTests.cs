@@ -116,6 +116,8 @@ public class SaveTests
         var f = World.NewGame();
         int low = World.Build(f, ProtoInjector.SuperMiner), high = World.Build(f, ProtoInjector.SuperMiner);
         int box = World.Build(f, ProtoInjector.SuperBlackbox), empty = World.Build(f, ProtoInjector.SuperBlackbox);
+        int plain = World.Build(f, 2305);
+        f.entityAnimPool[plain].prepare_length = 2.1f;
         f.entityAnimPool[low].working_length = Bits(0x4B5B0000 | 20);
         f.entityAnimPool[high].working_length = Bits(0x4B5B0FFF);
         f.entityAnimPool[box].prepare_length = Bits(0x40000000 | (37 << 16) | 2305);
@@ -127,6 +129,7 @@ public class SaveTests
         Assert.Equal((2305, 5), (BuildingLogic.GetMachineItem(f, box), BuildingLogic.GetMachineCount(f, box)));
         Assert.False(GameState.Machines.ContainsKey(GameState.Key(f, empty)));
         Assert.Equal(0f, f.entityAnimPool[empty].prepare_length);
+        Assert.False(GameState.Machines.ContainsKey(GameState.Key(f, plain)));
         var s = BuildingLogic.GetSettings(f, box);
         Assert.Equal(KeyValuePair.Create(1104, 5), Assert.Single(s.RecipeChoice));
         Assert.Equal(new[] { 1002 }, s.Raw);

@@ -26,6 +26,9 @@ public class StationTests
         item = 1104;
         st.TakeItem(ref item, ref count, st.needs, out inc);
         Assert.Equal((0, 0), (item, count));
+        item = 0; count = 2;
+        st.TakeItem(ref item, ref count, st.needs, out inc);
+        Assert.Equal((1101, 2, 4), (item, count, inc));
     }
 
     [Fact]

@@ -156,9 +156,10 @@ namespace DSPEasyBuildings.Patches
             // A null or short needs array (6 or fewer entries) sends the call back to the original
             // method.
             if (_needs == null || _needs.Length <= 6) return true;
-            if (_itemId > 0 && _count > 0)
+            // An item id of zero takes any item that the needs table lists.
+            if (_itemId >= 0 && _count > 0)
             {
-                var wanted = false;
+                var wanted = _itemId == 0;
                 for (var i = 0; i < _needs.Length; i++)
                     if (_needs[i] == _itemId) { wanted = true; break; }
                 var store = __instance.storage;
@@ -168,7 +169,8 @@ namespace DSPEasyBuildings.Patches
                     {
                         for (var i = 0; i < store.Length; i++)
                         {
-                            if (store[i].itemId != _itemId || store[i].count <= 0) continue;
+                            if (store[i].itemId <= 0 || store[i].count <= 0) continue;
+                            if (_itemId > 0 ? store[i].itemId != _itemId : Array.IndexOf(_needs, store[i].itemId) < 0) continue;
                             // The take is capped at what the slot holds, so asking for 10 from a
                             // slot of 4 gives 4.
                             _count = _count < store[i].count ? _count : store[i].count;

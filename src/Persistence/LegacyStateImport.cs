@@ -17,7 +17,8 @@ internal static class LegacyStateImport
     private const int MinerMark = 19291, TurretMark = 19034, BlackboxMark = 19548, EjectorMark = 23130;
     private const int DefenseMark = 19035;
     /// <summary>
-    /// Only this bit is tested in prepare_length to decide whether it carries a machine slot.
+    /// Only this bit is tested in a blackbox's prepare_length to decide whether it carries a
+    /// machine slot; machine slots belong to blackboxes alone.
     /// </summary>
     private const int MachineMark = 0x40000000;
     /// <summary>
@@ -99,7 +100,7 @@ internal static class LegacyStateImport
                     break;
             }
             int atr = BitConverter.ToInt32(BitConverter.GetBytes(anim.prepare_length), 0);
-            if ((atr & MachineMark) != 0)
+            if ((atr & MachineMark) != 0 && entity.protoId == ProtoInjector.SuperBlackbox)
             {
                 int machineItem = atr & 0xFFFF;
                 // Five bits give a count of 0..31; a zero item or count drops the slot but the
