@@ -52,7 +52,7 @@ public class BlackboxTests
         Assert.Contains("1 并发，5x 倍速，单批 2.2 秒", BuildingLogic.DescribeBoost(f, id));
         var tree = BuildingLogic.DescribeTree(f, id);
         Assert.Equal(BuildingLogic.RoleTarget, tree[0].Role);
-        Assert.Equal(BuildingLogic.RoleRaw, Line(f, id, 1001).Role);
+        Assert.Equal((BuildingLogic.RoleRaw, 4, 4), (Line(f, id, 1001).Role, Line(f, id, 1001).Consume, Line(f, id, 1001).Count));
         Assert.Equal((BuildingLogic.RoleCrafted, 4), (Line(f, id, 1101).Role, Line(f, id, 1101).Consume));
     }
 

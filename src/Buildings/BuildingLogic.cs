@@ -1141,7 +1141,9 @@ namespace DSPEasyBuildings.Buildings
         private static int TreeConsume(BlackboxTree t, int itemId)
         {
             for (int i = 0; i < t.ConsIds.Length; i++) { if (t.ConsIds[i] == itemId) { return t.ConsCounts[i]; } }
-            return 0;
+            // Raw inputs are kept apart from the crafted ones.
+            int raw = RawIndex(t, itemId);
+            return raw >= 0 ? t.RawCounts[raw] : 0;
         }
 
         private static int TreeProduce(BlackboxTree t, int itemId)
@@ -1284,12 +1286,12 @@ namespace DSPEasyBuildings.Buildings
             PowerNetwork g = ps.netPool[net];
             if (g == null || g.id != net) { return; }
             // Request what the network can spare, capped at the mecha core's free capacity,
-            // while the player is within range of the charger.
+            // while the player is on the charger's planet and within range of it.
             long need = g.energyCapacity - g.energyServed;
             if (need <= 0L) { return; }
             Player mainPlayer = GameMain.mainPlayer;
             Mecha mecha = mainPlayer != null ? mainPlayer.mecha : null;
-            if (mecha == null || mainPlayer == null) { return; }
+            if (mecha == null || mainPlayer == null || mainPlayer.planetId != f.planetId) { return; }
             Vector3 dist = mainPlayer.position - n.powerPoint;
             float rng = 150f;
             if (dist.sqrMagnitude > rng * rng) { return; }

@@ -49,6 +49,8 @@ public class Mecha
 
 public class Player
 {
+    /// <summary>The planet the player stands on; 0 in space. <see cref="position"/> is local to it.</summary>
+    public int planetId;
     public Vector3 position;
     public Mecha mecha = new Mecha();
     public StorageComponent package = new StorageComponent();
@@ -190,7 +192,7 @@ public static class GameMain
     public static GameHistoryData history => data?.history;
     public static GameStatData statistics => data?.statistics;
 
-    /// <summary>Starts a new game: one star, a gas giant and a rocky planet that orbits it.</summary>
+    /// <summary>Starts a new game: one star, a gas giant and a rocky planet that orbits it, with the player on the rocky planet.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Start()
     {
@@ -204,6 +206,7 @@ public static class GameMain
         galaxy.astrosData[101] = new AstroData { uPos = giant.uPosition, uRot = Quaternion.identity };
         galaxy.astrosData[102] = new AstroData { uPos = rocky.uPosition, uRot = Quaternion.identity };
         data = new GameData { galaxy = galaxy, dysonSpheres = new DysonSphere[1] };
+        data.mainPlayer.planetId = rocky.id;
     }
 }
 
