@@ -131,12 +131,16 @@ public class CombatTests
     {
         var f = World.NewGame();
         int d = World.Build(f, ProtoInjector.SuperDefenseStation);
+        // A relay turret with a target on the same star does not keep the wake-up from running.
+        Turret(f, World.Build(f, ProtoInjector.SuperTurret, 50f), 3f);
+        Defense(f, d, false, true);
+        Space(2, 1);
         World.Serve(f, 1f);
         var near = Hive(1, 5);
         var far = Hive(2, 14);
         World.TickUntil(f, d, 300);
         Assert.Equal(new byte[] { 0, 2, 2 }, near.forms[0].units);
         Assert.Equal(new byte[] { 0, 1, 1 }, far.forms[0].units);
-        Assert.Equal(new[] { -15000, -15000 }, new[] { Hp(1), Hp(2) });
+        Assert.Equal(new[] { -15000, -15000 }, new[] { Hp(2), Hp(3) });
     }
 }

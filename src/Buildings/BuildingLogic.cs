@@ -1868,14 +1868,14 @@ namespace DSPEasyBuildings.Buildings
         }
 
         // Per-star cache of targetable enemies with their universe positions, rebuilt every
-        // EnemyCacheTicks ticks.
+        // EnemyCacheTicks ticks, and on each call that deploys, so hives wake before the scan.
         private static EnemyCache GetEnemyCache(SpaceSector sector, PlanetFactory f, ref VectorLF3 selfU, long now, bool deploy = true)
         {
             StarData star = f.planet != null ? f.planet.star : null;
             int key = star != null ? star.index : -1;
             EnemyCache cache;
             if (!EnemyCaches.TryGetValue(key, out cache)) { cache = new EnemyCache(); EnemyCaches[key] = cache; }
-            if (cache.BuiltTick >= 0L && now - cache.BuiltTick < EnemyCacheTicks) { return cache; }
+            if (!deploy && cache.BuiltTick >= 0L && now - cache.BuiltTick < EnemyCacheTicks) { return cache; }
             cache.BuiltTick = now;
             cache.Count = 0; cache.Skipped = 0; cache.ClaimedNoFrame = 0; cache.Truncated = 0; cache.PoolLive = 0; cache.SurfaceSkipped = 0;
             cache.HiveOwned = 0; cache.HiveFallback = 0; cache.HiveUnits = 0;
