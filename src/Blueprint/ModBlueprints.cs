@@ -2,7 +2,7 @@ using System.IO;
 using DSPEasy.Framework.Blueprint;
 using DSPEasyBuildings.Buildings;
 using DSPEasyBuildings.Protos;
-using PE = DSPEasyBuildings.Persistence;
+using DSPEasyBuildings.Persistence;
 
 namespace DSPEasyBuildings.Blueprint
 {
@@ -176,7 +176,7 @@ namespace DSPEasyBuildings.Blueprint
 
                 // This replaces any settings stored under this building's key rather than merging
                 // with them.
-                PE.GameState.Blackboxes[PE.GameState.Key(factory, entityId)] = s;
+                GameState.Blackboxes[GameState.Key(factory, entityId)] = s;
 
                 // The machine fields come last, so they are read only after both lists have been
                 // fully consumed.

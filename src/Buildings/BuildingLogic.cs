@@ -1813,20 +1813,19 @@ namespace DSPEasyBuildings.Buildings
             {
                 for (int s = 0; s < sector.dfHives.Length; s++)
                 {
-                    for (EnemyDFHiveSystem h2 = sector.dfHives[s]; h2 != null; h2 = h2.nextSibling)
+                    for (EnemyDFHiveSystem hive = sector.dfHives[s]; hive != null; hive = hive.nextSibling)
                     {
                         hSum++;
-                        hUnits += LiveCount(h2.units);
+                        hUnits += LiveCount(hive.units);
                     }
                 }
-                int star2 = f != null && f.planet != null && f.planet.star != null ? f.planet.star.index : -1;
-                if (star2 >= 0 && star2 < sector.dfHives.Length)
+                if (star >= 0 && star < sector.dfHives.Length)
                 {
-                    for (EnemyDFHiveSystem h3 = sector.dfHives[star2]; h3 != null; h3 = h3.nextSibling)
+                    for (EnemyDFHiveSystem hive = sector.dfHives[star]; hive != null; hive = hive.nextSibling)
                     {
                         hThis++;
-                        hFormUnits += HiveFormUnitCount(h3);
-                        hDormant += CountDormantUnits(h3);
+                        hFormUnits += HiveFormUnitCount(hive);
+                        hDormant += CountDormantUnits(hive);
                     }
                 }
             }
@@ -1863,7 +1862,7 @@ namespace DSPEasyBuildings.Buildings
             Plugin.Log.LogInfo(string.Format(
                 "[EasyBuildings] 黑雾普查：太空池 游标={0} 槽={1} 存活={2}（isSpace={3} 巢穴astro={4} 行星astro={5} 自由={6} 僵尸槽={7} proto>0={13}）｜巢穴 全银河={8} 本系={9} 巢穴单位总数={14} 编队单位={16} 休眠兵={17}｜本站行星池存活={10}｜太空craft存活={15}｜表面黑雾：{12}｜星={11}",
                 cursor, cap, live, space, hiveAstro, planetAstro, orphan, protoLive, hSum, hThis, pl,
-                f != null && f.planet != null && f.planet.star != null ? f.planet.star.index : -1, planetsWith, live + protoLive,
+                star, planetsWith, live + protoLive,
                 hUnits, crLive, hFormUnits, hDormant));
         }
 
@@ -2516,8 +2515,8 @@ namespace DSPEasyBuildings.Buildings
                 }
             }
             // finished outputs of assemblers and labs
-            AssemblyOutput(f.factorySystem.assemblerPool, false, itemId, want, ref taken);
-            AssemblyOutput(f.factorySystem.labPool, true, itemId, want, ref taken);
+            AssemblyOutput(f.factorySystem.assemblerPool, itemId, want, ref taken);
+            AssemblyOutput(f.factorySystem.labPool, itemId, want, ref taken);
             // finally the player's inventory
             Player player = GameMain.mainPlayer;
             if (taken < want && player != null && player.package != null)
@@ -2537,7 +2536,7 @@ namespace DSPEasyBuildings.Buildings
             return s.TakeItem(itemId, take, out inc);
         }
 
-        private static void AssemblyOutput(AssemblerComponent[] pool, bool unusedAssembler, int itemId, int want, ref int taken)
+        private static void AssemblyOutput(AssemblerComponent[] pool, int itemId, int want, ref int taken)
         {
             if (pool == null) { return; }
             for (int i = 1; i < pool.Length && taken < want; i++)
@@ -2556,7 +2555,7 @@ namespace DSPEasyBuildings.Buildings
             }
         }
 
-        private static void AssemblyOutput(LabComponent[] pool, bool unusedLab, int itemId, int want, ref int taken)
+        private static void AssemblyOutput(LabComponent[] pool, int itemId, int want, ref int taken)
         {
             if (pool == null) { return; }
             for (int i = 1; i < pool.Length && taken < want; i++)
@@ -3013,58 +3012,57 @@ namespace DSPEasyBuildings.Buildings
             bool anyPosted = false;
             Vector3 bestPos = default(Vector3);
             VectorLF3 bestPosU = default(VectorLF3);
-            long bestDelay = 0L;
-            float distocalSqr = float.MaxValue;
+            long relayExtraDraw = 0L;
+            float nearestSqr = float.MaxValue;
             float relayBestAU = float.MaxValue;
-            EnemyData[] enemys = f.enemyPool;
+            EnemyData[] enemies = f.enemyPool;
             SpaceSector sector = GameMain.data != null ? GameMain.data.spaceSector : null;
             EnemyCache relayCache = null;
             if (cfg.AttackRelay && sector != null && sector.enemyPool != null)
             {
                 // Relay targets come from the shared per-star enemy cache.
-                VectorLF3 selfU1 = UniversePos(f, e.pos);
-                EnemyCache relayRecord = GetEnemyCache(sector, f, ref selfU1, GameMain.gameTick, false);
-                relayCache = relayRecord;
-                int relayCount = relayRecord.RelayCount > 0 ? relayRecord.Count : 0;
+                VectorLF3 selfU = UniversePos(f, e.pos);
+                relayCache = GetEnemyCache(sector, f, ref selfU, GameMain.gameTick, false);
+                int relayCount = relayCache.RelayCount > 0 ? relayCache.Count : 0;
                 for (int k = 0; k < relayCount; k++)
                 {
-                    int id = relayRecord.Ids[k];
+                    int id = relayCache.Ids[k];
                     ref EnemyData en = ref sector.enemyPool[id];
                     if (en.isInvincible || en.dfRelayId <= 0) { continue; }
-                    int dmgAstro = relayRecord.DmgAstro[k];
+                    int dmgAstro = relayCache.DmgAstro[k];
                     if (!CanDamageAstro(f, dmgAstro)) { continue; }
-                    VectorLF3 d = relayRecord.Pos[k] - selfU1;
+                    VectorLF3 d = relayCache.Pos[k] - selfU;
                     float rdist = (float)(d.magnitude / 40000d);
                     if (rdist > cfg.RangeAU || rdist >= relayBestAU) { continue; }
                     relayBestAU = rdist;
                     bestId = id;
                     bestDmgAstro = dmgAstro;
-                    bestPosU = relayRecord.Pos[k];
+                    bestPosU = relayCache.Pos[k];
                 }
                 if (bestId > 0)
                 {
                     relayHit = true;
                     // Every started AU beyond the first adds 1 MW to the working draw.
                     float scaled = relayBestAU - 1f;
-                    if (scaled > 0f) { bestDelay = (long)Math.Ceiling((double)scaled) * 1000000L; }
+                    if (scaled > 0f) { relayExtraDraw = (long)Math.Ceiling(scaled) * 1000000L; }
                 }
             }
 
             TurretSticky sticky = null;
-            if (bestId == 0 && enemys != null)
+            if (bestId == 0 && enemies != null)
             {
                 sticky = GetTurretStickyState(key);
                 // Reuse the remembered candidates for up to 5 shots, then rescan the planet.
                 bool needScan = sticky.Count <= 0 || sticky.Shots >= 5;
-                int cur = Math.Min(f.enemyCursor, enemys.Length);
+                int cur = Math.Min(f.enemyCursor, enemies.Length);
                 if (!needScan)
                 {
                     float bestSqr = float.MaxValue;
                     for (int k = 0; k < sticky.Count; k++)
                     {
                         int id = sticky.Cand[k];
-                        if (id <= 0 || id >= enemys.Length) { continue; }
-                        ref EnemyData en = ref enemys[id];
+                        if (id <= 0 || id >= enemies.Length) { continue; }
+                        ref EnemyData en = ref enemies[id];
                         if (en.id != id || en.isInvincible) { continue; }
                         if (en.astroId != 0 && en.astroId != f.planet.astroId) { continue; }
                         Vector3 cp = (Vector3)en.pos;
@@ -3082,13 +3080,13 @@ namespace DSPEasyBuildings.Buildings
                 {
                     for (int i = 1; i < cur; i++)
                     {
-                        ref EnemyData en = ref enemys[i];
+                        ref EnemyData en = ref enemies[i];
                         if (en.id != i || en.isInvincible) { continue; }
                         if (en.astroId != 0 && en.astroId != f.planet.astroId) { continue; }
                         Vector3 cp = (Vector3)en.pos;
                         float sqr = (cp - e.pos).sqrMagnitude;
-                        if (sqr >= distocalSqr) { continue; }
-                        distocalSqr = sqr;
+                        if (sqr >= nearestSqr) { continue; }
+                        nearestSqr = sqr;
                         bestId = i;
                         bestPos = cp;
                         bestDmgAstro = f.planet.astroId;
@@ -3105,7 +3103,7 @@ namespace DSPEasyBuildings.Buildings
                         int worstIdx = 0;
                         for (int i = 1; i < cur; i++)
                         {
-                            ref EnemyData en = ref enemys[i];
+                            ref EnemyData en = ref enemies[i];
                             if (en.id != i || en.isInvincible) { continue; }
                             if (en.astroId != 0 && en.astroId != f.planet.astroId) { continue; }
                             Vector3 cp = (Vector3)en.pos;
@@ -3142,7 +3140,7 @@ namespace DSPEasyBuildings.Buildings
                 TurretIdleSince[key] = idleSince;
                 if (now - idleSince >= 180L) { TurretNextPoll[key] = now + 3600L; }
             }
-            long perTick = working ? (3000000L + bestDelay) / 60L : 1666L;
+            long perTick = working ? (3000000L + relayExtraDraw) / 60L : 1666L;
             if (perTick < 1L) { perTick = 1L; }
             pc.requiredEnergy = perTick;
             if (!working || !powered) { return; }
@@ -3156,7 +3154,7 @@ namespace DSPEasyBuildings.Buildings
             int dmg = (int)(500f * coef + 0.5f);
             if (dmg < 1) { dmg = 1; }
             SkillTarget caster = new SkillTarget { type = ETargetType.None, id = e.id, astroId = f.planet.astroId };
-            if (!relayHit && enemys != null)
+            if (!relayHit && enemies != null)
             {
                 // Splash every ground enemy within 75 m of the target.
                 float clusterSqr = 5625f;
@@ -3165,8 +3163,8 @@ namespace DSPEasyBuildings.Buildings
                     for (int mi = 0; mi < sticky.Count; mi++)
                     {
                         int cid = sticky.Cand[mi];
-                        if (cid <= 0 || cid >= enemys.Length) { continue; }
-                        ref EnemyData ce = ref enemys[cid];
+                        if (cid <= 0 || cid >= enemies.Length) { continue; }
+                        ref EnemyData ce = ref enemies[cid];
                         if (ce.id != cid || ce.isInvincible) { continue; }
                         if (ce.astroId != 0 && ce.astroId != f.planet.astroId) { continue; }
                         Vector3 cp = (Vector3)ce.pos;
@@ -3177,10 +3175,10 @@ namespace DSPEasyBuildings.Buildings
                 }
                 else
                 {
-                    int cur = Math.Min(f.enemyCursor, enemys.Length);
+                    int cur = Math.Min(f.enemyCursor, enemies.Length);
                     for (int ci = 1; ci < cur; ci++)
                     {
-                        ref EnemyData ce = ref enemys[ci];
+                        ref EnemyData ce = ref enemies[ci];
                         if (ce.id != ci || ce.isInvincible) { continue; }
                         if (ce.astroId != 0 && ce.astroId != f.planet.astroId) { continue; }
                         Vector3 cp = (Vector3)ce.pos;

@@ -198,7 +198,7 @@ public static class GameState
                 run.Target = r.ReadInt32(); run.Signature = r.ReadInt32(); run.Batches = r.ReadInt32();
                 run.Work = r.ReadSingle(); run.Total = r.ReadSingle();
                 if (version >= 2) run.Ticks = r.ReadInt32();
-                else { int per = Math.Max(1, 5); run.Ticks = (int)Math.Floor(Math.Max(0f, run.Work) / per); }
+                else run.Ticks = (int)Math.Floor(Math.Max(0f, run.Work) / 5);
                 int raws = r.ReadInt32();
                 if (raws < 0 || raws > 4096) throw new System.IO.InvalidDataException($"黑箱批次原料条目数非法：{raws}");
                 run.RawIds = new int[raws]; run.RawCounts = new int[raws];

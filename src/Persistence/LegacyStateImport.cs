@@ -99,13 +99,13 @@ internal static class LegacyStateImport
                     changed = true;
                     break;
             }
-            int atr = BitConverter.ToInt32(BitConverter.GetBytes(anim.prepare_length), 0);
-            if ((atr & MachineMark) != 0 && entity.protoId == ProtoInjector.SuperBlackbox)
+            int machinePacked = BitConverter.ToInt32(BitConverter.GetBytes(anim.prepare_length), 0);
+            if ((machinePacked & MachineMark) != 0 && entity.protoId == ProtoInjector.SuperBlackbox)
             {
-                int machineItem = atr & 0xFFFF;
+                int machineItem = machinePacked & 0xFFFF;
                 // Five bits give a count of 0..31; a zero item or count drops the slot but the
                 // carrier is still reset.
-                int machineCount = (atr >> 16) & 31;
+                int machineCount = (machinePacked >> 16) & 31;
                 if (machineItem > 0 && machineCount > 0)
                     GameState.Machines[GameState.Key(factory, id)] = new MachineSlot { ItemId = machineItem, Count = machineCount };
                 changed = true;
