@@ -29,7 +29,7 @@ namespace DSPEasyBuildings
             ModSave.LogInfo = m => Logger.LogInfo(m);
             ModSave.LogWarn = m => Logger.LogWarning(m);
             BlueprintChannel.LogWarn = m => Logger.LogWarning(m);
-            DSPEasy.Framework.Abnormal.AbnormalityGuard.Bind(m => Logger.LogInfo(m), m => Logger.LogWarning(m));
+            AbnormalityGuard.Bind(m => Logger.LogInfo(m), m => Logger.LogWarning(m));
             GameState.Initialize();
             Blueprint.ModBlueprints.Register();
             // Patches go in last, after config, log hooks, saved state and blueprints are all set

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using DSPEasyBuildings.Buildings;
 using DSPEasyBuildings.Protos;
 using HarmonyLib;

@@ -1,6 +1,5 @@
 using HarmonyLib;
 using DSPEasyBuildings.Buildings;
-using DSPEasyBuildings.Protos;
 
 namespace DSPEasyBuildings.Patches;
 

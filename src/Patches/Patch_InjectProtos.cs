@@ -1,6 +1,4 @@
 using HarmonyLib;
-using BepInEx.Logging;
-using DSPEasyBuildings.Buildings;
 using DSPEasyBuildings.Protos;
 
 namespace DSPEasyBuildings.Patches;

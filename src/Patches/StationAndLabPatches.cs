@@ -73,7 +73,7 @@ namespace DSPEasyBuildings.Patches
                 // multiplying would not change that anyway.
                 if (research_speed <= 0) return; // 原版已经停了就别改它的「停摆」决定
                 if (!IsOurs(__instance)) return;
-                research_speed = research_speed * 10f;
+                research_speed *= 10f;
             }
             catch (Exception ex)
             {

@@ -1,8 +1,6 @@
 using System;
 using DSPEasyBuildings.Buildings;
 using DSPEasyBuildings.Protos;
-using DSPEasy.Framework.Save;
-using UnityEngine;
 
 namespace DSPEasyBuildings.Persistence;
 

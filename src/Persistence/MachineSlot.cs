@@ -1,5 +1,3 @@
-using DSPEasyBuildings.Protos;
-
 namespace DSPEasyBuildings.Persistence
 {
     /// <summary>
