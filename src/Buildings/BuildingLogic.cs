@@ -346,7 +346,6 @@ namespace DSPEasyBuildings.Buildings
             List<StationStore> pinned = new List<StationStore>(n);
             List<StationStore> pool = new List<StationStore>();
             List<StationStore> others = new List<StationStore>();
-            bool changed = false;
             for (int rank = 0; rank < 4; rank++)
             {
                 for (int i = 0; i < n; i++)
@@ -372,8 +371,7 @@ namespace DSPEasyBuildings.Buildings
             {
                 if (i >= slotStarts) { arr[i].localOrder = 0; arr[i].remoteOrder = 0; }
             }
-            if (pinned.Count + pool.Count + others.Count > 0) { changed = true; }
-            if (changed) { SlotWrote = true; }
+            SlotWrote = true;
         }
 
         private static int RankOf(BlackboxTree tree, int itemId)
@@ -963,12 +961,12 @@ namespace DSPEasyBuildings.Buildings
             remainTicks = 0;
             reason = "";
             int target = GetBlackboxTarget(f, entityId);
-            if (target <= 0) { return 0; }
+            if (target <= 0) { return BlackboxNoTarget; }
             StationComponent st = StationOf(f, entityId);
-            if (st == null) { return 2; }
+            if (st == null) { return BlackboxWaiting; }
             BlackboxSettings cfg = GetSettings(f, entityId);
             BlackboxTree tree = GetTree(target, cfg);
-            if (tree == null) { return cfg.WorkOn ? 2 : 1; }
+            if (tree == null) { return cfg.WorkOn ? BlackboxWaiting : BlackboxWorkOff; }
             int machines; float ms;
             MachineBoost(f, entityId, out machines, out ms);
             float speed = BlackboxSpeed(ms);
@@ -983,19 +981,19 @@ namespace DSPEasyBuildings.Buildings
                 {
                     ratio = 1f;
                     remainTicks = 0;
-                    if (!cfg.WorkOn) { return 1; }
+                    if (!cfg.WorkOn) { return BlackboxWorkOff; }
                     reason = BlackboxOutputBlocked(st, tree) ? "本轮已完成，产物/副产物格已满（或 12 格被占满），等清格" : BlackboxWaitReason(st, p, machines);
-                    return 2;
+                    return BlackboxWaiting;
                 }
                 int wr = (int)Math.Ceiling(UnityEngine.Mathf.Max(0f, total - run.Work) / speed);
                 int done = Math.Max(0, run.Ticks);
                 ratio = done <= 0 ? 0f : UnityEngine.Mathf.Clamp01(done / (float)(done + Math.Max(0, wr)));
                 remainTicks = wr;
-                return cfg.WorkOn ? 3 : 1;
+                return cfg.WorkOn ? BlackboxRunning : BlackboxWorkOff;
             }
-            if (!cfg.WorkOn) { return 1; }
+            if (!cfg.WorkOn) { return BlackboxWorkOff; }
             reason = BlackboxWaitReason(st, p, machines);
-            return 2;
+            return BlackboxWaiting;
         }
 
         private static string BlackboxWaitReason(StationComponent st, BlackboxBatchProfile p, int machines)
@@ -1015,8 +1013,7 @@ namespace DSPEasyBuildings.Buildings
                 int need = p.RawCounts[i];
                 int have = StoreCount(st, p.RawIds[i]);
                 if (have >= need) { continue; }
-                int cap;
-                cap = SlotCap(st, p.RawIds[i], 10000);
+                int cap = SlotCap(st, p.RawIds[i], 10000);
                 string msg = "缺料（可能是中间产物）：" + ItemName(p.RawIds[i]) + " " + have + "/" + need;
                 if (cap < need) { msg += "；仓储格上限 " + cap + " 小于单批用量 " + need; }
                 else if (batches > 1) { msg += "（当前原料可造 " + batches + " 批）"; }
@@ -1115,9 +1112,8 @@ namespace DSPEasyBuildings.Buildings
             if (role != RoleTarget && role != RoleCrafted) { return; }
             // Only walk through an explicitly expanded item. Forced raw and over-capacity are sinks.
             if (forced || blocked != 0) { return; }
-            RecipeProto rp;
             int outx, per;
-            rp = ChooseProducer(itemId, cfg, out outx, out per);
+            RecipeProto rp = ChooseProducer(itemId, cfg, out outx, out per);
             if (rp == null || rp.Items == null) { return; }
             for (int i = 0; i < rp.Items.Length; i++)
             {
@@ -1134,7 +1130,7 @@ namespace DSPEasyBuildings.Buildings
         private static int OverflowOf(BlackboxTree t, int itemId)
         {
             if (t.OverflowIds == null) { return 0; }
-            for (int i = 0; i < t.OverflowIds.Length; i++) { if (t.OverflowIds[i] == itemId) { return 1; } }
+            for (int i = 0; i < t.OverflowIds.Length; i++) { if (t.OverflowIds[i] == itemId) { return BlockedCapacity; } }
             return 0;
         }
 
@@ -1198,7 +1194,7 @@ namespace DSPEasyBuildings.Buildings
             if (tr == null || tr.stationPool == null) { return; }
             StationComponent st = tr.stationPool[e.stationId];
             if (st == null || st.id != e.stationId || st.storage == null) { return; }
-            long key = Key(f, e.id);
+            long key = GameState.Key(f, e.id);
             int prevTarget;
             if (BlackboxLastTarget.TryGetValue(key, out prevTarget) && prevTarget != target) { SwitchBlackboxTarget(f, ref e, st, key, target); }
             BlackboxLastTarget[key] = target;
@@ -1297,13 +1293,11 @@ namespace DSPEasyBuildings.Buildings
             if (dist.sqrMagnitude > rng * rng) { return; }
             double space = mecha.coreEnergyCap - mecha.coreEnergy;
             if (space <= 0.5) { return; }
-            long give = (long)Math.Min((double)need, space);
+            long give = (long)Math.Min(need, space);
             long perTick = n.idleEnergyPerTick + give;
             if (perTick < 1L) { perTick = 1L; }
             n.requiredEnergy = perTick > int.MaxValue ? int.MaxValue : (int)perTick;
         }
-
-        private static long Key(PlanetFactory f, int entityId) { return ((long)f.planetId << 32) | (uint)entityId; }
 
         private static void RequestTrafficRefresh(StationComponent st)
         {
@@ -1339,7 +1333,7 @@ namespace DSPEasyBuildings.Buildings
                 if (e.stationId <= 0 || e.stationId >= f.transport.stationPool.Length) { continue; }
                 StationComponent st = f.transport.stationPool[e.stationId];
                 if (st == null || st.id != e.stationId) { continue; }
-                System.Text.StringBuilder sb = new System.Text.StringBuilder();
+                StringBuilder sb = new StringBuilder();
                 sb.Append("[EasyBuildings] 物流诊断 id=").Append(e.id)
                   .Append(" station=").Append(st.id)
                   .Append(" pairs=").Append(st.localPairCount)
@@ -1406,7 +1400,7 @@ namespace DSPEasyBuildings.Buildings
             if (!Rosters.TryGetValue(factory.planetId, out r)) { r = new PlanetRoster { Scanned = 1 }; Rosters[factory.planetId] = r; }
             bool countChanged = cursor != r.Cursor || ourCount != r.Count;
             bool appended = countChanged && cursor > r.Cursor && ourCount > r.Count && (cursor - r.Cursor) == (ourCount - r.Count);
-            if (r.Scanned > cursor || (countChanged && !appended) || GameMain.gameTick - r.RebuiltTick >= 60L)
+            if (r.Scanned > cursor || (countChanged && !appended) || GameMain.gameTick - r.RebuiltTick >= RosterRebuildTicks)
             {
                 // rebuild the compact index
                 r.Ids.Clear(); r.Scanned = 1; r.Cursor = cursor; r.Count = ourCount; r.RebuiltTick = GameMain.gameTick;
@@ -1489,7 +1483,7 @@ namespace DSPEasyBuildings.Buildings
         }
 
         // Astro frames belonging to the current star system.
-        private static readonly int[] LocalFrames = new int[40];
+        private static readonly int[] LocalFrames = new int[LocalFrameCapacity];
         private static readonly HashSet<int> LocalFrameSet = new HashSet<int>();
         private static readonly int[] LocalHiveAstros = new int[40];
         private static readonly HashSet<int> LocalHiveAstroSet = new HashSet<int>();
@@ -1917,7 +1911,7 @@ namespace DSPEasyBuildings.Buildings
                         }
                         cache.NearAU[slot] = ndist;
                         cache.NearInfo[slot] = string.Format("id={0} proto={1} astro={2} origin={3} isSpace={4} relay={5} 帧={6} 距星={7:0.000}AU |pos|={8:0.0}",
-                            i, en.protoId, en.astroId, en.originAstroId, en.isSpace, en.dfRelayId, FrameName(af), ndist, (double)en.pos.magnitude);
+                            i, en.protoId, en.astroId, en.originAstroId, en.isSpace, en.dfRelayId, FrameName(af), ndist, en.pos.magnitude);
                     }
                 }
                 // Surface units count only when hive-owned or standing on a local hive astro.
@@ -2108,7 +2102,7 @@ namespace DSPEasyBuildings.Buildings
             if (Verbose) { LogEnemyCensus(f); }
 
             DefenseConfig cfg = GetDefenseConfig(f, e.id);
-            long key = Key(f, e.id);
+            long key = GameState.Key(f, e.id);
             long now = GameMain.gameTick;
             bool wantSpace = cfg.AttackSpace, wantRelay = cfg.AttackRelay;
             if (!wantSpace && !wantRelay)
@@ -2219,7 +2213,7 @@ namespace DSPEasyBuildings.Buildings
         public static void ForgetDefenseState(PlanetFactory f, int entityId)
         {
             if (f == null || entityId <= 0) { return; }
-            long key = Key(f, entityId);
+            long key = GameState.Key(f, entityId);
             DefenseNextPoll.Remove(key);
             DefenseIdleSince.Remove(key);
         }
@@ -2478,7 +2472,7 @@ namespace DSPEasyBuildings.Buildings
             long until;
             if (MatrixMissUntil.TryGetValue(missKey, out until) && now < until) { return 0; }
             int got = TakeMatrixFromPlanetCore(f, itemId, want);
-            if (got <= 0) { MatrixMissUntil[missKey] = now + 60L; }
+            if (got <= 0) { MatrixMissUntil[missKey] = now + MatrixMissTicks; }
             else { MatrixMissUntil.Remove(missKey); }
             return got;
         }
@@ -2612,7 +2606,7 @@ namespace DSPEasyBuildings.Buildings
             }
             // Veins: one batch per selected product, taken from the next vein with that product.
             if (f.veinCursor <= 1) { return; }
-            long key = Key(f, e.id);
+            long key = GameState.Key(f, e.id);
             Dictionary<int, int> cursors;
             if (!VeinCursor.TryGetValue(key, out cursors) || cursors == null)
             {
@@ -2745,7 +2739,7 @@ namespace DSPEasyBuildings.Buildings
 
         private static int AmountOf(int baseCount, float eff)
         {
-            int v = (int)Math.Round((double)(baseCount * eff));
+            int v = (int)Math.Round(baseCount * eff);
             return v < 1 ? 1 : v;
         }
 
@@ -2990,7 +2984,7 @@ namespace DSPEasyBuildings.Buildings
             if (ss == null || f.planet == null) { return; }
 
             TurretConfig cfg = GetTurretConfig(f, e.id);
-            long key = Key(f, e.id);
+            long key = GameState.Key(f, e.id);
             long now = GameMain.gameTick;
 
             // While shedding after a long idle spell, only draw idle power.

@@ -24,8 +24,7 @@ static class Patch_NewStationDrones
             // When the drone array exists its length is the cap, because the count must never go
             // past the array.
             int poolCap = __result.workDroneDatas != null ? __result.workDroneDatas.Length : _desc.stationMaxDroneCount;
-            const int drones = 20;
-            int init = System.Math.Min(drones, poolCap);
+            int init = System.Math.Min(BuildingLogic.LockedDrones, poolCap);
             // The count is never lowered; a station that already has 20 or more idle drones keeps
             // them.
             if (init < __result.idleDroneCount) return;

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using BepInEx.Logging;
 using DSPEasy.Framework.Save;
 using HarmonyLib;
 
@@ -10,12 +9,10 @@ namespace DSPEasyBuildings.Persistence
     /// <summary>
     /// 超级存档：收益/采集的进度写进存档旁车。
     ///
-    /// 旁车命名空间见 SaveNamespace。旧档兼容由 LegacyStateImport 在旁车缺失时处理。
+    /// 旁车命名空间见 GameState.SaveNamespace。旧档兼容由 LegacyStateImport 在旁车缺失时处理。
     /// </summary>
     internal static class ModSavePatches
     {
-        private const string SaveNamespace = "DSPEasyBuildings";
-
         /// <summary>所有 .dsp 入队前（新档存为第一档、继续游戏、读档）清空状态，绝不把上一状态带进新档。</summary>
         [HarmonyPatch(typeof(GameData), nameof(GameData.Import))]
         private static class Patch_ClearStateBeforeImport
@@ -46,10 +43,10 @@ namespace DSPEasyBuildings.Persistence
                 Stopwatch sw = Stopwatch.StartNew();
                 try
                 {
-                    if (ModSave.WriteForSaveName(saveName, SaveNamespace))
+                    if (ModSave.WriteForSaveName(saveName, GameState.SaveNamespace))
                     {
                         Plugin.Log.LogInfo(
-                            $"已写出模组存档旁车：{ModSave.SidecarPath(ModSave.SavePathOf(saveName))}（{sw.ElapsedMilliseconds} ms，命名空间 {SaveNamespace}，记录 {ModSave.DescribeCounts(SaveNamespace)}）");
+                            $"已写出模组存档旁车：{ModSave.SidecarPath(ModSave.SavePathOf(saveName))}（{sw.ElapsedMilliseconds} ms，命名空间 {GameState.SaveNamespace}，记录 {ModSave.DescribeCounts(GameState.SaveNamespace)}）");
                     }
                 }
                 catch (Exception e)
@@ -70,7 +67,7 @@ namespace DSPEasyBuildings.Persistence
                     GameState.Initialize();
                     // A successful sidecar read wins; LegacyStateImport runs only when the sidecar
                     // read returns false.
-                    if (ModSave.ReadForSaveName(saveName, SaveNamespace)) return;
+                    if (ModSave.ReadForSaveName(saveName, GameState.SaveNamespace)) return;
                     LegacyStateImport.Run();
                 }
                 catch (Exception e)
